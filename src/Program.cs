@@ -39,6 +39,10 @@ namespace DMService
             string sPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DMSR";
             DirectoryInfo TheFolder = new DirectoryInfo(@sPath);
             Console.WriteLine("start to search dmp files in: " + sPath);
+            if (false == TheFolder.Exists)
+            {
+                return;
+            }
             foreach (FileInfo File in TheFolder.GetFiles())
             {
                 sName = File.Name;
@@ -50,7 +54,14 @@ namespace DMService
                     spath = @sPath + @"\" + sName;
                     Console.WriteLine("found dmp file: " + spath);
                     Console.WriteLine("delete file: " + spath);
-                    System.IO.File.Delete(spath);
+                    try
+                    {
+                        System.IO.File.Delete(spath);
+                    }
+                    catch (IOException e)
+                    {
+                        Console.WriteLine("cannot delete file: " + e.Message);
+                    }
                     haveDMP = true;
                 }
             }
@@ -75,7 +86,14 @@ namespace DMService
                         if (DateTime.Compare(DateTime.Now.AddMinutes(-5), datetm) > 0)
                         {
                             Console.WriteLine("delete file: " + spath);
-                            System.IO.File.Delete(spath);
+                            try
+                            {
+                                System.IO.File.Delete(spath);
+                            }
+                            catch (IOException e)
+                            {
+                                Console.WriteLine("cannot delete file: " + e.Message);
+                            }
                         }
                     }
                     else
@@ -83,7 +101,14 @@ namespace DMService
                         if (0 < DateTime.Compare(DateTime.Now.AddMinutes(-30), datetm))
                         {
                             Console.WriteLine("delete file: " + spath);
-                            System.IO.File.Delete(spath);
+                            try
+                            {
+                                System.IO.File.Delete(spath);
+                            }
+                            catch (IOException e)
+                            {
+                                Console.WriteLine("cannot delete file: " + e.Message);
+                            }
                         }
                     }
                 }

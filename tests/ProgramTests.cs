@@ -40,6 +40,9 @@ namespace DMService.Tests
         [Fact]
         public void WithoutDumpDeletesOnlyLogsOverThirtyMinutes()
         {
+            Directory.Delete(NewDMSRFolder());
+            new Program().HandleDMSRLog();
+
             string dir = NewDMSRFolder();
             string oldLog = MakeFile(dir, "old.log", 31), tenMinutes = MakeFile(dir, "ten.log", 10);
 
