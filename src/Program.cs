@@ -37,7 +37,7 @@ namespace DMService
             string sName;
             int index;
             string sPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DMSR";
-            DirectoryInfo TheFolder = new DirectoryInfo(@sPath);
+            DirectoryInfo TheFolder = new DirectoryInfo(sPath);
             Console.WriteLine("start to search dmp files in: " + sPath);
             if (false == TheFolder.Exists)
             {
@@ -51,7 +51,7 @@ namespace DMService
                 // comparison is case-sensitive, so "X.DMP" is kept.
                 if (index > 0 && sName.Substring(index) == ".dmp")
                 {
-                    spath = @sPath + @"\" + sName;
+                    spath = sPath + @"\" + sName;
                     Console.WriteLine("found dmp file: " + spath);
                     Console.WriteLine("delete file: " + spath);
                     try
@@ -73,11 +73,11 @@ namespace DMService
                 index = sName.LastIndexOf(".");
                 if (index > 0 && sName.Substring(index) == ".log")
                 {
-                    spath = @sPath + @"\" + sName;
+                    spath = sPath + @"\" + sName;
                     Console.WriteLine("found log file: " + spath);
                     // Age uses creation time, not last write, so a log that is still being
                     // appended to can be deleted.
-                    DateTime datetm = System.IO.File.GetCreationTime(@spath);
+                    DateTime datetm = System.IO.File.GetCreationTime(spath);
                     if (true == haveDMP)
                     {
                         // Compare > 0 means the creation time is before now minus 5 minutes.
