@@ -36,9 +36,9 @@ namespace DMService
             string spath;
             string sName;
             int index;
-            string sPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DMSR";
-            DirectoryInfo TheFolder = new DirectoryInfo(sPath);
-            Console.WriteLine("start to search dmp files in: " + sPath);
+            string sFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DMSR";
+            DirectoryInfo TheFolder = new DirectoryInfo(sFolderPath);
+            Console.WriteLine("start to search dmp files in: " + sFolderPath);
             if (false == TheFolder.Exists)
             {
                 return;
@@ -51,7 +51,7 @@ namespace DMService
                 // comparison is case-sensitive, so "X.DMP" is kept.
                 if (index > 0 && sName.Substring(index) == ".dmp")
                 {
-                    spath = sPath + @"\" + sName;
+                    spath = sFolderPath + @"\" + sName;
                     Console.WriteLine("found dmp file: " + spath);
                     Console.WriteLine("delete file: " + spath);
                     try
@@ -73,7 +73,7 @@ namespace DMService
                 index = sName.LastIndexOf(".");
                 if (index > 0 && sName.Substring(index) == ".log")
                 {
-                    spath = sPath + @"\" + sName;
+                    spath = sFolderPath + @"\" + sName;
                     Console.WriteLine("found log file: " + spath);
                     // Age uses creation time, not last write, so a log that is still being
                     // appended to can be deleted.
