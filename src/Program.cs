@@ -43,9 +43,9 @@ namespace DMService
             {
                 return;
             }
-            foreach (FileInfo File in TheFolder.GetFiles())
+            foreach (FileInfo TheFile in TheFolder.GetFiles())
             {
-                sName = File.Name;
+                sName = TheFile.Name;
                 index = sName.LastIndexOf(".");
                 // index > 0 skips names whose only dot is the first character, such as ".dmp". The
                 // comparison is case-sensitive, so "X.DMP" is kept.
@@ -67,9 +67,9 @@ namespace DMService
             }
             // The folder is listed again so files deleted in the first pass are not revisited;
             // haveDMP must be final before any log is judged.
-            foreach (FileInfo File in TheFolder.GetFiles())
+            foreach (FileInfo TheFile in TheFolder.GetFiles())
             {
-                sName = File.Name;
+                sName = TheFile.Name;
                 index = sName.LastIndexOf(".");
                 if (index > 0 && sName.Substring(index) == ".log")
                 {
